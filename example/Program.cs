@@ -5,7 +5,7 @@ namespace jp.seldarix.chopli.FfmpegController
     /// <summary>
     /// toMP3の使用例
     /// 使い方 : Example.exe INPUT OUTPUT [AR AB AC]
-    /// ffmpegは既定の場所(作業フォルダ\ffmpeg\ffmpeg.exe)のものを使う。
+    /// ffmpegは既定の場所(実行ファイルのあるフォルダ\ffmpeg\ffmpeg.exe)のものを使う。
     /// </summary>
     class Program
     {

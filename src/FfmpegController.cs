@@ -35,14 +35,12 @@ namespace jp.seldarix.chopli.FfmpegController
         {
             try
             {
-                // Relative to the process working directory, not the executable's folder.
-                string path_project = Directory.GetCurrentDirectory();
+                // 実行ファイルのあるフォルダ
+                string path_project = Application.StartupPath;
 
                 //path_ffmpegが設定されていない場合はOFの方を向いているものとする
                 if (string.IsNullOrEmpty(path_ffmpeg))
                 {
-                    // The resolved path is stored in the field, so later calls reuse it even if
-                    // the current directory changes.
                     path_ffmpeg = path_project + @"\ffmpeg\ffmpeg.exe";
                 }
 
@@ -60,6 +58,9 @@ namespace jp.seldarix.chopli.FfmpegController
                     // Standard output is redirected but never read, so a converter that writes a
                     // lot to stdout could block once the pipe buffer fills.
                     p.WaitForExit();
+                    // ffmpegがエラーで終了した場合は例外とする
+                    if (p.ExitCode != 0)
+                        throw new Exception("Ffmpegがエラーで終了しました : " + p.ExitCode);
                     p.Close();
                 }
                 else
@@ -71,9 +72,10 @@ namespace jp.seldarix.chopli.FfmpegController
             }
             catch (Exception e)
             {
-                // エラーが発生していれば、メッセージを表示する
+                // エラーが発生していれば、メッセージを表示して呼び出し元へ投げ直す
                 if (e.Source != null)
                     Console.WriteLine("Exception source: {0}", e.Source + " > exeFfmpeg : " + e.Message + "\n" + e.ToString());
+                throw;
             }
        }
 

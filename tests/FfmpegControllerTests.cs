@@ -40,6 +40,12 @@ namespace jp.seldarix.chopli.FfmpegController
         }
 
         [Fact]
+        public async Task toMP3_faultsWhenFfmpegFails()
+        {
+            await Assert.ThrowsAnyAsync<Exception>(() => new FfmpegController { path_ffmpeg = ffmpeg }.toMP3(Path.Combine(dir, "missing.wav"), Path.Combine(dir, "out.mp3")));
+        }
+
+        [Fact]
         public async Task exeFfmpegAsync_writesOutput()
         {
             await new FfmpegController { path_ffmpeg = ffmpeg }.exeFfmpegAsync(sine(Path.Combine(dir, "async.wav")));
@@ -47,10 +53,10 @@ namespace jp.seldarix.chopli.FfmpegController
         }
 
         [Fact]
-        public void exeFfmpeg_usesDefaultPathUnderWorkingFolder()
+        public void exeFfmpeg_usesDefaultPathUnderExecutableFolder()
         {
-            Directory.CreateDirectory(Path.Combine(dir, "ffmpeg"));
-            run("ln", "-s " + ffmpeg + " \"" + Path.Combine(dir, "ffmpeg", "ffmpeg.exe") + "\"");
+            string link = Path.Combine(Directory.CreateDirectory(Path.Combine(Application.StartupPath, "ffmpeg")).FullName, "ffmpeg.exe");
+            run("ln", "-sf " + ffmpeg + " \"" + link + "\"");
             FfmpegController controller = new FfmpegController();
             string saved = Directory.GetCurrentDirectory();
             try
@@ -61,8 +67,10 @@ namespace jp.seldarix.chopli.FfmpegController
             finally
             {
                 Directory.SetCurrentDirectory(saved);
+                File.Delete(link);
+                Directory.Delete(Path.GetDirectoryName(link));
             }
-            Assert.Equal(dir + @"\ffmpeg\ffmpeg.exe", controller.path_ffmpeg);
+            Assert.Equal(Application.StartupPath + @"\ffmpeg\ffmpeg.exe", controller.path_ffmpeg);
             Assert.True(File.Exists(Path.Combine(dir, "out.wav")));
         }
 
